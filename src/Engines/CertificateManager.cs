@@ -79,7 +79,7 @@ namespace ClientDealer.Engines
                     {
                         logger.Debug("InstallCertificate: root..");
                         X509Store store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
-                        store.Open(OpenFlags.MaxAllowed);
+                        store.Open(OpenFlags.ReadWrite | OpenFlags.MaxAllowed);
 
                         foreach(var root in rootCerts)
                         {
@@ -104,7 +104,7 @@ namespace ClientDealer.Engines
                     {
                         logger.Debug("InstallCertificate: intermediate..");
                         X509Store store = new X509Store(StoreName.CertificateAuthority, StoreLocation.LocalMachine);
-                        store.Open(OpenFlags.MaxAllowed);
+                        store.Open(OpenFlags.ReadWrite | OpenFlags.MaxAllowed);
 
                         foreach (var itr in intermediateCerts)
                         {
@@ -134,7 +134,7 @@ namespace ClientDealer.Engines
                     var objMainCert = new X509Certificate2(Convert.FromBase64String(masterCert), lockCert.Password,
                                                X509KeyStorageFlags.PersistKeySet | X509KeyStorageFlags.UserKeySet );
                     
-                    this.TheStore.Open(OpenFlags.MaxAllowed);
+                    this.TheStore.Open(OpenFlags.ReadWrite | OpenFlags.MaxAllowed);
                     this.TheStore.Add(objMainCert);
 
                     logger.Debug("InstallCertificate: main cert ok");
@@ -182,7 +182,7 @@ namespace ClientDealer.Engines
                     this.TheStore = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                 }
 
-                this.TheStore.Open(OpenFlags.MaxAllowed);
+                this.TheStore.Open(OpenFlags.ReadWrite | OpenFlags.MaxAllowed);
 
                 var searchForSubject = idRPDV + "_" + Environment.MachineName;
                 var c = this.TheStore.Certificates.Find(X509FindType.FindBySubjectName, searchForSubject, false);

@@ -10,6 +10,7 @@ using System.Net;
 using System.Text;
 using ClientDealer.Entities.WebEntities.Response.ErrroResponse;
 using ClientDealer._Utility;
+using System.Security.Authentication;
 
 namespace ClientDealer.Engines
 {

@@ -1,3 +1,4 @@
+using System;
 using System.Text.RegularExpressions;
 
 namespace ClientDealer.Entities {
@@ -10,6 +11,6 @@ namespace ClientDealer.Entities {
         internal Regex UsernameR = new Regex("^[a-zA-Z0-9]*$");
         internal Regex PasswordR = new Regex("^[a-zA-Z0-9.,@!$()?_-]*$");
         internal readonly string versione = "1.3.2";
-        internal readonly string baseURL = "https://apigw.example/";
+        internal readonly string baseURL = Environment.GetEnvironmentVariable("CLIENTDEALER_BASEURL") ?? "https://apigw.example/";
     }
 }
