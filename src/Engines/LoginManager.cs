@@ -24,7 +24,7 @@ namespace ClientDealer.Engines {
         /// </summary>
         public bool CheckLogin(NetworkCredential creds) {
             logger.Debug("CheckLogin: start");
-            using (WaitCursor _ = new WaitCursor()) {
+            using (WaitCursor wait = new WaitCursor()) {
                 try {
                     var res = this.we.Login(creds);
                     // res is a bool, so this line logs only true or false and never the
@@ -33,7 +33,7 @@ namespace ClientDealer.Engines {
                     return res;
                 } catch (Exception e) {
                     logger.Error($"Exception: Message: {e.Message}; StackTrace: {e.StackTrace}");
-                    _.Dispose();
+                    wait.Dispose();
                     throw;
                 }
             }
@@ -45,14 +45,14 @@ namespace ClientDealer.Engines {
         /// </summary>
         public bool CheckOTP(string OTP) {
             logger.Debug("CheckOTP: start");
-            using (WaitCursor _ = new WaitCursor()) {
+            using (WaitCursor wait = new WaitCursor()) {
                 try {
                     var res = this.we.VerifyOTP(OTP);
                     logger.Debug($"CheckOTP: request ok, response: {res.ToString()}");
                     return res;
                 } catch (Exception e) {
                     logger.Error($"Exception: Message: {e.Message}; StackTrace: {e.StackTrace}");
-                    _.Dispose();
+                    wait.Dispose();
                     throw;
                 }
             }

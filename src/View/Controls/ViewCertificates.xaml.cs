@@ -37,7 +37,7 @@ namespace ClientDealer.View.Controls {
         public ViewCertificates(Engines.WebEngine we, string selectedSalePoint) {
             logger.Debug("component initialization: start");
             try {
-                using (WaitCursor _ = new WaitCursor()) {
+                using (WaitCursor wait = new WaitCursor()) {
                     try {
                         InitializeComponent();
                         this.we = we;
@@ -65,7 +65,7 @@ namespace ClientDealer.View.Controls {
                         PVcbox.SelectedIndex = 0;
                         loadDataGrid("<All>");
                     } catch (Exception) {
-                        _.Dispose();
+                        wait.Dispose();
                         throw;
                     }
                 }
@@ -179,7 +179,7 @@ namespace ClientDealer.View.Controls {
         private void Revoke_Click(object sender, RoutedEventArgs e) {
             try {
                 logger.Debug("Revoke_Click: start");
-                using (WaitCursor __ = new WaitCursor()) {
+                using (WaitCursor wait = new WaitCursor()) {
                     try {
                         var b = (CertificateData)TheGrid.SelectedItem;
                         // No is the default button, so pressing Enter does not revoke.
@@ -201,7 +201,7 @@ namespace ClientDealer.View.Controls {
                             System.Windows.MessageBox.Show("Operazione completata con successo", "Successo", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                         }
                     } catch (Exception) {
-                        __.Dispose();
+                        wait.Dispose();
                         throw;
                     }
                 }
