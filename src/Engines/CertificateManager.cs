@@ -187,10 +187,8 @@ namespace ClientDealer.Engines
                 var searchForSubject = idRPDV + "_" + Environment.MachineName;
                 var c = this.TheStore.Certificates.Find(X509FindType.FindBySubjectName, searchForSubject, false);
 
-                var cEnum = c.GetEnumerator();
-                while (cEnum.MoveNext())
+                foreach (X509Certificate2 cert in c)
                 {
-                    X509Certificate2 cert = cEnum.Current;
                     this.TheStore.Remove(cert);
                 }
 

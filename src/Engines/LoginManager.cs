@@ -29,7 +29,7 @@ namespace ClientDealer.Engines {
                     var res = this.we.Login(creds);
                     // res is a bool, so this line logs only true or false and never the
                     // credentials.
-                    logger.Debug($"CheckLogin: request ok, response: {res.ToString()}");
+                    logger.Debug($"CheckLogin: request ok, response: {res}");
                     return res;
                 } catch (Exception e) {
                     logger.Error($"Exception: Message: {e.Message}; StackTrace: {e.StackTrace}");
@@ -48,7 +48,7 @@ namespace ClientDealer.Engines {
             using (WaitCursor wait = new WaitCursor()) {
                 try {
                     var res = this.we.VerifyOTP(OTP);
-                    logger.Debug($"CheckOTP: request ok, response: {res.ToString()}");
+                    logger.Debug($"CheckOTP: request ok, response: {res}");
                     return res;
                 } catch (Exception e) {
                     logger.Error($"Exception: Message: {e.Message}; StackTrace: {e.StackTrace}");

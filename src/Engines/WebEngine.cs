@@ -30,8 +30,7 @@ namespace ClientDealer.Engines
             logger.Debug("component initialization: start");
             try
             {
-                var conf = c;
-                this.client = new RestClient(conf.baseURL);
+                this.client = new RestClient(c.baseURL);
                 this.client.CookieContainer = new System.Net.CookieContainer();
             }
             catch (Exception) { throw; }
@@ -65,7 +64,7 @@ namespace ClientDealer.Engines
 
                 checkStatusCode(res);
 
-                var token = res.Headers.ToList().Where(x => x.Name.Equals("Set-Cookie")).Select(x => x.Value).First();
+                var token = res.Headers.Where(x => x.Name.Equals("Set-Cookie")).Select(x => x.Value).First();
                 credential = new NetworkCredential(credentials.UserName, credentials.Password, token.ToString());
 
                 logger.Debug("Login Request: positive response");
@@ -96,7 +95,7 @@ namespace ClientDealer.Engines
                 }
                 checkStatusCode(res);
 
-                var token = res.Headers.ToList().Where(x => x.Name.Equals("Authorization")).Select(x => x.Value).First();
+                var token = res.Headers.Where(x => x.Name.Equals("Authorization")).Select(x => x.Value).First();
                 credential = new NetworkCredential(credential.UserName, credential.Password, token.ToString());
 
                 logger.Debug("VerifyOTP Request: positive response");
@@ -115,7 +114,7 @@ namespace ClientDealer.Engines
             logger.Debug("CreateCertificate Request: start");
             logger.Debug("idRPDV: " + credential.UserName);
             logger.Debug("clientHostname: "+System.Environment.MachineName);
-            logger.Debug("idPDV: " + selectedSalePoint.ToString());
+            logger.Debug("idPDV: " + selectedSalePoint);
 
             try
             {
@@ -125,7 +124,7 @@ namespace ClientDealer.Engines
                     {
                         idRPDV = credential.UserName,
                         clientHostname = Environment.MachineName,
-                        idPDV = selectedSalePoint.ToString()
+                        idPDV = selectedSalePoint
                     }
                 };
 

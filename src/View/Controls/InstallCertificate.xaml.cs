@@ -152,7 +152,7 @@ namespace ClientDealer.View.Controls
                 try
                 {
                     nCertificates = salesPointlist
-                        .Where(x => x.id == selectedSalePoint.ToString())
+                        .Where(x => x.id == selectedSalePoint)
                         .First()
                         .nCertificates;
                 }
@@ -163,7 +163,7 @@ namespace ClientDealer.View.Controls
 
                 // The limit counts every certificate of the sale point, whatever the machine.
                 // Example: limit 3 with 3 existing blocks, and with 2 existing it allows.
-                if (nCertificates <= certificateResponse.certificates.Where(x => x.idPDV == selectedSalePoint.ToString()).Count())
+                if (nCertificates <= certificateResponse.certificates.Where(x => x.idPDV == selectedSalePoint).Count())
                 {
                     logger.Warn($"checkCriteria ok, response: Numero massimo certificati punto vendita raggiunto.");
                     return $"Numero massimo certificati punto vendita ({selectedSalePoint}) raggiunto.";

@@ -89,10 +89,10 @@ namespace ClientDealer.View.Controls {
                 //CONTROLLO CHE IL CAMPO SIA VALORIZZATO --> RECUPERO I DATI
                 var items = cvs.View;
                 if (string.IsNullOrEmpty(filter) || filter.Equals("<All>")) {
-                    var totSP = _salesPointlist.Select(x => x.nCertificates).ToList().Sum().ToString();
+                    var totSP = _salesPointlist.Select(x => x.nCertificates).Sum().ToString();
                     // A used count whose text is not an integer makes int.Parse throw
                     // FormatException, and loadDataGrid rethrows it.
-                    var totUsedSP = _salesPointlist.Where(x => x.usedCertificates != null).Select(x => int.Parse(x.usedCertificates.ToString())).ToList().Sum().ToString();
+                    var totUsedSP = _salesPointlist.Where(x => x.usedCertificates != null).Select(x => int.Parse(x.usedCertificates.ToString())).Sum().ToString();
                     // Example: points with 2 of 5 and 4 of 3 used give the label "6/8".
                     lblCert.Content = "Certificati (totali) assegnati: " + totUsedSP + "/" + totSP + ".";
                     //SONO TUTTI I CERTIFICATI CHE NON SI TROVANO IN REVOCA
